@@ -1,10 +1,11 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 
 namespace TordaTor
 {
     // wrapper class for SQL DB communication
-    class CSqlDataBase
+    class CMySqlDataBase
     {
 
         #region Private Variables
@@ -33,7 +34,7 @@ namespace TordaTor
         #region Constructors
 
         // Use this constructor for connecting to an existing database
-		public CSqlDataBase(String strDatabaseName, String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
+		public CMySqlDataBase(String strDatabaseName, String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
 		{
 			m_strDatabaseName = strDatabaseName;
 			m_strDataBaseServerIP = strDataBaseServerIP;
@@ -47,7 +48,7 @@ namespace TordaTor
 		}
 
         // Use this constructor for creating connection without database name 
-        public CSqlDataBase(String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
+        public CMySqlDataBase(String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
         {
             m_strDataBaseServerIP = strDataBaseServerIP;
             m_strUserName = strUserName;
@@ -205,10 +206,15 @@ namespace TordaTor
         // execute a query and retrieve the returned id
         public bool ExecuteAndRetrieveId(ref int iID, String strQuery)
         {
+            return ExecuteAndRetrieveId(ref iID, new SqlCommand(strQuery, m_SecuritySqlConnection));
+        }
+
+        // execute a command and retrieve the returned id
+        private bool ExecuteAndRetrieveId(ref int iID, SqlCommand sqlCommand)
+        {
             m_strErrMsg = "";
             try
             {
-                SqlCommand sqlCommand = new SqlCommand(strQuery, m_SecuritySqlConnection);
                 // Stays -1 when the query returns no rows, because ExecuteScalar gives null in
                 // that case. A NULL in the first column arrives as DBNull, so Convert throws and
                 // the method returns false.
@@ -231,6 +237,98 @@ namespace TordaTor
         }
 
 		#endregion
+
+        #region Scan Store Methods
+
+        // a stored procedure of CreateFSATables, its values handed as parameters
+        private SqlCommand GetProcedureCommand(String strProcedure, params SqlParameter[] parameters)
+        {
+            SqlCommand sqlCommand = new SqlCommand(strProcedure, m_SecuritySqlConnection);
+            sqlCommand.CommandType = CommandType.StoredProcedure;
+            sqlCommand.Parameters.AddRange(parameters);
+            return sqlCommand;
+        }
+
+        // the id the procedure selects, or -1 on failure with the reason in m_strErrMsg
+        private int GetProcedureId(String strProcedure, params SqlParameter[] parameters)
+        {
+            int iID = -1;
+            ExecuteAndRetrieveId(ref iID, GetProcedureCommand(strProcedure, parameters));
+            return iID;
+        }
+
+        internal int GetScanId(String strScanName, String strScanTime, String strFileServers)
+        {
+            return GetProcedureId("GetScanIDByName", new SqlParameter("@SCAN_NAME", strScanName),
+                new SqlParameter("@SCAN_TIME", strScanTime), new SqlParameter("@FILESERVERS", strFileServers));
+        }
+
+        internal int GetFileServerId(int nScanId, String strServerName)
+        {
+            return GetProcedureId("GetServerIDByName", new SqlParameter("@Scan_ID", nScanId), new SqlParameter("@HostName", strServerName));
+        }
+
+        internal bool UpdateShareMainTable(int nScanId, String strScanTime, String strShareName, String strServerId, String strShareSecurity, String strLogicalPath)
+        {
+            SqlCommand sqlCommand = GetProcedureCommand("InsertDataInShareMain", new SqlParameter("@Scan_Time", strScanTime),
+                new SqlParameter("@ShareName", strShareName), new SqlParameter("@Scan_ID", nScanId), new SqlParameter("@ServerName_ID", strServerId),
+                new SqlParameter("@ShareSecurity", strShareSecurity), new SqlParameter("@LogicalPath", strLogicalPath));
+            foreach (String strReserve in new String[] { "@RESERVE1", "@RESERVE2", "@RESERVE3", "@RESERVEMAX1", "@RESERVEMAX2", "@RESERVEINT1", "@RESERVEINT2" })
+                sqlCommand.Parameters.AddWithValue(strReserve, DBNull.Value);
+            int iID = -1;
+            return ExecuteAndRetrieveId(ref iID, sqlCommand);
+        }
+
+        internal int GetParentPathID(int nScanId, String strPath)
+        {
+            return GetProcedureId("GetPathIDByName", new SqlParameter("@Scan_ID", nScanId), new SqlParameter("@PATH", strPath));
+        }
+
+        internal int GetOwnerId(int nScanId, String strOwner)
+        {
+            return GetProcedureId("GetOwnerIDByName", new SqlParameter("@Scan_ID", nScanId), new SqlParameter("@OwnerName", strOwner),
+                new SqlParameter("@OwnerType", DBNull.Value));
+        }
+
+        internal int GetNtfsId(int nScanId, uint iCheckSum, int nLength, String strSecurityDescriptor)
+        {
+            return GetProcedureId("GetNTFSIDByName", new SqlParameter("@Scan_ID", nScanId), new SqlParameter("@Checkum", (int)iCheckSum),
+                new SqlParameter("@Size", nLength), new SqlParameter("@NTFS", strSecurityDescriptor));
+        }
+
+        // adds the items as a row; the table takes its columns from the first row
+        internal void CreateDataTable(ref DataTable dtTable, object[] itemArray)
+        {
+            if (dtTable.Columns.Count == 0)
+            {
+                foreach (object item in itemArray)
+                    dtTable.Columns.Add(null, item.GetType());
+            }
+            dtTable.Rows.Add(itemArray);
+        }
+
+        internal bool SQLBulkInsertion(ref DataTable dtFolders, ref DataTable dtFiles)
+        {
+            m_strErrMsg = "";
+            try
+            {
+                using (SqlBulkCopy bulkCopy = GetBulkCopyObject())
+                {
+                    bulkCopy.DestinationTableName = "tblFolder";
+                    bulkCopy.WriteToServer(dtFolders);
+                    bulkCopy.DestinationTableName = "tblFile";
+                    bulkCopy.WriteToServer(dtFiles);
+                }
+            }
+            catch (Exception e)
+            {
+                m_strErrMsg = e.Message;
+                return false;
+            }
+            return true;
+        }
+
+        #endregion
 
         // Create FSA tables...Note we may want to release some of the indices when there are millions of rows
         internal void CreateFSATables()
