@@ -148,9 +148,9 @@ namespace TordaTor
             catch (Exception ex)
             {
 
-                // The path and the message are joined with no separator, so the result reads like
-                // "srv\dataERROR : ...".
-                str = rootFolderPath + "ERROR : " + ex.Message;
+                // The text starts with "ERROR : ", which GetFileList looks for, and names the path,
+                // so the result reads like "ERROR : srv\data : ...".
+                str = "ERROR : " + rootFolderPath + " : " + ex.Message;
                 // A null-reference message almost always means the share lookup returned nothing,
                 // so it is reworded for the report.
                 str = str.Replace("Object reference not set to an instance of an object.", "The network path was not found");
