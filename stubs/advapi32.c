@@ -128,9 +128,10 @@ int LookupAccountSidW(const uint16_t *system, const uint8_t *sid, uint16_t *name
 {
     char buf[4096], account[256];
     const char *dom;
-    uint32_t sub0, id;
+    uint32_t sub0, id = 0;
     memcpy(&sub0, sid + 8, 4);
-    memcpy(&id, sid + 12, 4);
+    if (sid[1] == 2)
+        memcpy(&id, sid + 12, 4);
     if (sid[7] == 1 && sid[1] == 1 && sub0 == 0) {
         strcpy(account, "Everyone");
         dom = "";
