@@ -66,15 +66,21 @@ namespace TordaTor
             return new FileInfo(m_strPath).Length;
         }
 
-        // file type and info types: the first two lines of the file's classification stream
-        public string GetNTFSStreams(int nClassificationType)
+        // the classification stream: lp_ddc's for 1, FSRM's otherwise
+        internal static string GetStreamName(int nClassificationType)
         {
             string strStreamName = "FSRM{ef88c031-5950-4164-ab92-eec5f16005a5}";
             if (nClassificationType == 1)
                 strStreamName = "lp_ddc";
+            return strStreamName;
+        }
+
+        // file type and info types: the first two lines of the file's classification stream
+        public string GetNTFSStreams(int nClassificationType)
+        {
             try
             {
-                return string.Join("\n", File.ReadLines(m_strPath + ":" + strStreamName).Take(2));
+                return string.Join("\n", File.ReadLines(m_strPath + ":" + GetStreamName(nClassificationType)).Take(2));
             }
             catch (Exception)
             {

@@ -943,9 +943,7 @@ namespace TordaTor
                                     {  
                                         if (str_FilePath.LastIndexOf('\\') == str_FilePath.Length - 1)
                                             strCol = str_FilePath.Remove(str_FilePath.LastIndexOf('\\'));                                    
-                                        string strStreamName = "FSRM{ef88c031-5950-4164-ab92-eec5f16005a5}";
-                                        if (m_nClassificationType == 1)
-                                            strStreamName = "lp_ddc";
+                                        string strStreamName = FileFolderSecurityDetail.GetStreamName(m_nClassificationType);
                                         IntPtr ptr = Marshal.StringToHGlobalUni(strCol + ":" + strStreamName);
                                         strSensitiveOut = GetSensitiveInfo(ptr, m_nClassificationType, out nLevelNo, out nMonVal);
                                         Marshal.FreeHGlobal(ptr);
