@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Data;
 using System.Data.SqlClient;
+using System.Configuration;
 
 using System.Security.AccessControl;
 using System.Threading.Tasks;
@@ -362,7 +363,8 @@ namespace TordaTor
                     m_strDateTimePermission = m_currDateTime.ToString();
                     if (bLocalInsertion==false)
                     {
-                        CMySqlDataBase objMySqlDataBase = new CMySqlDataBase("Demo_CP", "203.0.113.10", "sa", "<password>", false);
+                        CMySqlDataBase objMySqlDataBase = new CMySqlDataBase(ConfigurationManager.AppSettings["SqlDatabaseName"], ConfigurationManager.AppSettings["SqlServerIP"],
+                            ConfigurationManager.AppSettings["SqlUserName"], ConfigurationManager.AppSettings["SqlPassword"], false);
                         objMySqlDataBase.CreateFSATables();
                         GenerateScanId(objMySqlDataBase);
                         EnumerateFileServerId(objMySqlDataBase);
