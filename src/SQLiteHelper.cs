@@ -29,10 +29,9 @@ namespace TordaTor
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            // sql_con is null if no database was ever created or opened
+            if (disposing && sql_con != null)
             {
-                // Throws NullReferenceException if no database was ever created or opened, because
-                // sql_con is still null.
                 sql_con.Dispose();
             }
         }
@@ -75,9 +74,11 @@ namespace TordaTor
         {
             try
             {
-                sql_cmd = sql_con.CreateCommand();
-                sql_cmd.CommandText = txtQuery;
-                sql_cmd.ExecuteNonQuery();
+                using (sql_cmd = sql_con.CreateCommand())
+                {
+                    sql_cmd.CommandText = txtQuery;
+                    sql_cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {
@@ -127,7 +128,7 @@ namespace TordaTor
             }
         }
 
-        private void OpenConnection()
+        private Boolean OpenConnection()
         {
             try
             {
@@ -139,7 +140,9 @@ namespace TordaTor
             catch (Exception e)
             {
                 m_strError += e.Message + "\n";
+                return false;
             }
+            return true;
         }
 
         /// <summary>
@@ -198,8 +201,7 @@ namespace TordaTor
             try
             {
                 sql_con = new SQLiteConnection("Data Source=" + dbName + ";Version=3;New=False;Compress=True;");
-                OpenConnection();
-                bRet = true;
+                bRet = OpenConnection();
             }
             catch (Exception e)
             {

@@ -41,6 +41,14 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SQLiteHelperFailsToOpenADatabaseItCannotReachAndDisposesWithoutOne()
+        {
+            new SQLiteHelper().Dispose();
+
+            Assert.False(new SQLiteHelper().OpenDatabase(m_strDir + "/none/FSDB.db"));
+        }
+
+        [Fact]
         public void GetSecurityDescriptorOfAPathWithNoShareIsAnError()
         {
             Assert.StartsWith("ERROR : tmp : ", new ShareSecurityDescriptor().GetSecurityDescriptor("\\\\tmp"));
