@@ -825,7 +825,9 @@ namespace TordaTor
                     if (bLocalInsertion)
                     { 
                         m_iNtfsId = m_objSecurityDescDict.Count + 1;
-                        m_objSQLiteHelper.GetNtfsId(m_iNtfsId, iCheckSum, nLength, strSecurityDescriptor);
+                        // lockParallel guards the helper, which the row inserts use too
+                        lock (lockParallel)
+                            m_objSQLiteHelper.GetNtfsId(m_iNtfsId, iCheckSum, nLength, strSecurityDescriptor);
                     }
                     else
                     {

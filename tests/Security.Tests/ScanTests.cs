@@ -112,6 +112,20 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void EachRowOfAShareWithManyDescriptorsKeepsItsOwnDescriptor()
+        {
+            Run("sh", "-c 'cd " + m_strShareDir + " && for i in $(seq 0 511); do mkdir d$i && touch d$i/f && chmod $(printf %o $i) d$i; done'");
+
+            Scan(m_strShare, "TRUE", "2");
+
+            List<string[]> rows = ObjectRows();
+            Assert.Equal(3 + 2 * 512, rows.Count);
+            Assert.DoesNotContain(rows, row => row[5] == "");
+            Assert.Equal(Query(m_strOutDir + "/Scan1.db", "select count(distinct Descriptor) from tblOBJECTNTFS")[0][0],
+                Query(m_strOutDir + "/Scan1.db", "select count(*) from tblOBJECTNTFS")[0][0]);
+        }
+
+        [Fact]
         public void ClassificationReadsTheLpDdcStreamAndMarksEmptyFiles()
         {
             File.WriteAllText(m_strShareDir + "/a/pii.txt", "data");
