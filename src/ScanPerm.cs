@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.Data;
 using System.Data.SqlClient;
 using System.Configuration;
+using System.ComponentModel;
 
 using System.Security.AccessControl;
 using System.Threading.Tasks;
@@ -195,6 +196,12 @@ namespace TordaTor
                         WriteErrorLog(s.ToString() + "      " + icount.ToString());
 
                     }
+                    else
+                    {
+                        m_strTotalError = "ERROR : " + m_strDomainName + "\\" + m_strUserName + " : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                        WriteErrorLog(m_strTotalError);
+                        WriteOutputToFile(m_strTotalError);
+                    }
                 }
 
             }
@@ -288,10 +295,12 @@ namespace TordaTor
                                         {
                                             m_strPasswd = DecryptStringFSA(m_strPasswd);
                                             string[] strSplit = m_strUserName.Split('\\');
-                                            m_strUserName = strSplit[1];
-                                            m_strDomainName = strSplit[0];
+                                            m_strUserName = strSplit[strSplit.Length - 1];
+                                            if (strSplit.Length > 1)
+                                                m_strDomainName = strSplit[0];
                                         }
                                     }
+                                    reader.Close();
                                 }
                                 SQLHelperObj.CloseConnection();
                                 SQLHelperObj.Dispose();
@@ -919,6 +928,7 @@ namespace TordaTor
                             WriteDeepErrorLog(str_FilePath + " : Blank Descriptor");
                             System.Threading.Thread.Sleep(10);
                             objNTFS = new FileFolderSecurityDetail(str_FilePath, bIsFolder);
+                            strSecurityDescriptor = objNTFS.m_strSecurityDescriptor;
                         }
                         strOwner = objNTFS.m_strOwner;
                         nEveryone = objNTFS.m_nEveryone;
@@ -939,6 +949,7 @@ namespace TordaTor
                                 else
                                 {
                                     string strSensitiveOut = "";
+                                    IntPtr ptr = IntPtr.Zero;
                                     if (str_FilePath.Length > 200)
                                     {
                                         str_FilePath = GetWin32LongPath(str_FilePath);
@@ -948,9 +959,8 @@ namespace TordaTor
                                         if (str_FilePath.LastIndexOf('\\') == str_FilePath.Length - 1)
                                             strCol = str_FilePath.Remove(str_FilePath.LastIndexOf('\\'));                                    
                                         string strStreamName = FileFolderSecurityDetail.GetStreamName(m_nClassificationType);
-                                        IntPtr ptr = Marshal.StringToHGlobalUni(strCol + ":" + strStreamName);
+                                        ptr = Marshal.StringToHGlobalUni(strCol + ":" + strStreamName);
                                         strSensitiveOut = GetSensitiveInfo(ptr, m_nClassificationType, out nLevelNo, out nMonVal);
-                                        Marshal.FreeHGlobal(ptr);
                                     }
                                     catch (Exception ex)
                                     {
@@ -960,6 +970,10 @@ namespace TordaTor
                                         }
                                         //Read NTFS
                                         strSensitiveOut = objNTFS.GetNTFSStreams(m_nClassificationType);
+                                    }
+                                    finally
+                                    {
+                                        Marshal.FreeHGlobal(ptr);
                                     }
                                     string[] strSensitiveInfo = strSensitiveOut.Split('\n');
                                     switch (strSensitiveInfo.Count())
