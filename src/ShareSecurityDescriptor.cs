@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Runtime.ConstrainedExecution;
 using System.Security;
@@ -98,12 +99,12 @@ namespace TordaTor
         internal string GetSecurityDescriptor(string rootFolderPath)
         {
             string str = "";
+            IntPtr bufPtr = IntPtr.Zero;
             try
             {
                 
                 // Buffer to hold our NT Security Descriptor
                 IntPtr bSecurityDescriptor = IntPtr.Zero;
-                IntPtr bufPtr = IntPtr.Zero;
                
                 // trim leading '\'
                 rootFolderPath = rootFolderPath.TrimStart('\\');
@@ -118,8 +119,9 @@ namespace TordaTor
                 // Call the API, the level parameter denotes the heirarchy of the structure (502)
                 uint nError = (uint)NetShareGetInfo(servName, shareName, 502, out bufPtr);
 
-                // The return code in nError is not checked, so when the call fails bufPtr may be
-                // zero and this read throws, which is handled by the catch.
+                // A failed lookup throws its own error, which the catch below reports.
+                if (nError != 0)
+                    throw new Win32Exception((int)nError);
                 SHARE_INFO_502 shareInfo = (SHARE_INFO_502)Marshal.PtrToStructure(bufPtr, typeof(SHARE_INFO_502));
                 SECURITY_DESCRIPTOR sdSecDesc = (SECURITY_DESCRIPTOR)Marshal.PtrToStructure(shareInfo.shi502_security_descriptor, typeof(SECURITY_DESCRIPTOR));
 
@@ -136,14 +138,11 @@ namespace TordaTor
                     out dwStringSecurityDescriptorLen
                 ))
                 {
-                    // The converter allocates this string; it is read here as ANSI text and the
-                    // pointer is not released in this method.
+                    // The converter allocates this string; it is read here as ANSI text and then
+                    // released.
                     str = Marshal.PtrToStringAnsi(pStringSid);
+                    Marshal.FreeHGlobal(pStringSid);
                 }
-
-
-                // Free the share buffer
-                NetApiBufferFree(bufPtr);
             }
             catch (Exception ex)
             {
@@ -151,10 +150,16 @@ namespace TordaTor
                 // The text starts with "ERROR : ", which GetFileList looks for, and names the path,
                 // so the result reads like "ERROR : srv\data : ...".
                 str = "ERROR : " + rootFolderPath + " : " + ex.Message;
-                // A null-reference message almost always means the share lookup returned nothing,
-                // so it is reworded for the report.
+                // A null-reference message, as from a share that gives no descriptor, is reworded
+                // for the report.
                 str = str.Replace("Object reference not set to an instance of an object.", "The network path was not found");
 
+            }
+            finally
+            {
+                // Free the share buffer
+                if (bufPtr != IntPtr.Zero)
+                    NetApiBufferFree(bufPtr);
             }
 
             return (str);
