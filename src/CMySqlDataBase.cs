@@ -604,8 +604,7 @@ namespace TordaTor
                 sqlCommand.CommandText = strDBQuery;
                 sqlCommand.ExecuteNonQuery();
 
-                // Serves child lookups by PARENT_ID, which is also the column DeleteIDNotInMain
-                // checks.
+                // Serves child lookups by PARENT_ID.
                 strDBQuery = "IF NOT EXISTS (SELECT * FROM sys.indexes WHERE [name] = 'IX_tblFolder_2') BEGIN " +
 				                "CREATE NONCLUSTERED INDEX [IX_tblFolder_2] ON [dbo].[tblFolder] ([PARENT_ID] ASC) " +
 				                "WITH (STATISTICS_NORECOMPUTE  = OFF, SORT_IN_TEMPDB = OFF, IGNORE_DUP_KEY = OFF, DROP_EXISTING = OFF, ONLINE = OFF, ALLOW_ROW_LOCKS  = ON, ALLOW_PAGE_LOCKS  = OFF) ON [PRIMARY] END";
@@ -675,10 +674,10 @@ namespace TordaTor
 
                 // The lookup is by name only, across all scans. Reusing a scan name returns the
                 // old SCAN_ID and overwrites its time and server list instead of adding a new
-                // scan. The name parameter holds 255 characters, although the column holds 560.
+                // scan. The name parameter holds 560 characters, as the column does.
                 strDBQuery = "CREATE PROCEDURE [dbo].[GetScanIDByName] " +
 				                "( " +
-					                "@SCAN_NAME	[nvarchar] (255) ='', " +
+					                "@SCAN_NAME	[nvarchar] (560) ='', " +
                                     "@SCAN_TIME 	NVARCHAR(50) = NULL, " +
                                     "@FILESERVERS NVARCHAR(max) = NULL " +
                                 ") " +
@@ -1105,7 +1104,7 @@ namespace TordaTor
                 strDBQuery = "CREATE PROCEDURE [dbo].[DeleteIDNotInMain] (@SCAN_ID 	INT) " +
 				                "AS " +
 				                "BEGIN " +
-					                "delete from tblParentPath where PATH_ID not in (select PARENT_ID from tblFolder UNION ALL select PARENT_ID from tblFile)  AND SCAN_ID = @SCAN_ID " +
+					                "delete from tblParentPath where PATH_ID not in (select PARENTPATH_ID from tblFolder UNION ALL select PARENTPATH_ID from tblFile)  AND SCAN_ID = @SCAN_ID " +
 					                "delete from tblFileServer where SERVERNAME_ID not in (select SERVERNAME_ID from tblFolder UNION ALL select SERVERNAME_ID from tblFile) AND SCAN_ID = @SCAN_ID " +
 					                "delete from tblInheritedFrom where Inherited_ID not in (select INHERITEDFROM from tblFolder UNION ALL select INHERITEDFROM from tblFile) AND SCAN_ID = @SCAN_ID " +
 					                "delete from tblObjectNTFS where NTFS_ID not in (select NTFS_ID from tblFolder UNION ALL select NTFS_ID from tblFile) AND SCAN_ID = @SCAN_ID " +
