@@ -372,14 +372,14 @@ namespace TordaTor
                     m_strDateTimePermission = m_currDateTime.ToString();
                     if (bLocalInsertion==false)
                     {
-                        CMySqlDataBase objMySqlDataBase = new CMySqlDataBase(ConfigurationManager.AppSettings["SqlDatabaseName"], ConfigurationManager.AppSettings["SqlServerIP"],
+                        CSqlDataBase objSqlDataBase = new CSqlDataBase(ConfigurationManager.AppSettings["SqlDatabaseName"], ConfigurationManager.AppSettings["SqlServerIP"],
                             ConfigurationManager.AppSettings["SqlUserName"], ConfigurationManager.AppSettings["SqlPassword"], false);
-                        objMySqlDataBase.CreateFSATables();
-                        GenerateScanId(objMySqlDataBase);
-                        EnumerateFileServerId(objMySqlDataBase);
-                        int nParentId = GetParentPathID(objMySqlDataBase, "\\\\" + m_strFileServers);
-                        AddFileList(objMySqlDataBase, rootFolderPath, nParentId);
-                        objMySqlDataBase.SQLBulkInsertion(ref m_Foldertable, ref m_FileTable);
+                        objSqlDataBase.CreateFSATables();
+                        GenerateScanId(objSqlDataBase);
+                        EnumerateFileServerId(objSqlDataBase);
+                        int nParentId = GetParentPathID(objSqlDataBase, "\\\\" + m_strFileServers);
+                        AddFileList(objSqlDataBase, rootFolderPath, nParentId);
+                        objSqlDataBase.SQLBulkInsertion(ref m_Foldertable, ref m_FileTable);
                     }
                     else
                     {
@@ -505,7 +505,7 @@ namespace TordaTor
             }
         }
 
-        private void ProcessDirectoryCollection(CMySqlDataBase ObjSqlDataBase, FolderListCol objFolderListCol)
+        private void ProcessDirectoryCollection(CSqlDataBase ObjSqlDataBase, FolderListCol objFolderListCol)
         {
             WriteDeepErrorLog("Enter ProcessDirectoryCollection. " + objFolderListCol.m_ListFolderName[0]);
             try
@@ -534,7 +534,7 @@ namespace TordaTor
             WriteDeepErrorLog("Exit ProcessDirectoryCollection.");
         }
 
-        private void ProcesDirectory(CMySqlDataBase ObjSqlDataBase, string strFolderPath)
+        private void ProcesDirectory(CSqlDataBase ObjSqlDataBase, string strFolderPath)
         {            
             string tmpPath = "";
             try
@@ -659,7 +659,7 @@ namespace TordaTor
             return bFolderEnumStatus;
         }
 
-        private int ParseParentSecurity(CMySqlDataBase ObjSqlDataBase, string rootFolderPath, int nDepth, ref string strSharePath)
+        private int ParseParentSecurity(CSqlDataBase ObjSqlDataBase, string rootFolderPath, int nDepth, ref string strSharePath)
         {
             rootFolderPath = rootFolderPath.TrimStart('\\');
             string[] strSplit = rootFolderPath.Split('\\');
@@ -682,7 +682,7 @@ namespace TordaTor
             return nDepth;
         }
 
-        private void GenerateScanId(CMySqlDataBase ObjSqlDataBase)
+        private void GenerateScanId(CSqlDataBase ObjSqlDataBase)
         {
             try
             {      
@@ -693,7 +693,7 @@ namespace TordaTor
 
             }
         }
-        private void EnumerateFileServerId(CMySqlDataBase ObjSqlDataBase)
+        private void EnumerateFileServerId(CSqlDataBase ObjSqlDataBase)
         {
             try
             {                
@@ -709,7 +709,7 @@ namespace TordaTor
 
             }
         }
-        private int GetParentPathID(CMySqlDataBase ObjSqlDataBase, string strPath)
+        private int GetParentPathID(CSqlDataBase ObjSqlDataBase, string strPath)
         {
             try
             {
@@ -740,7 +740,7 @@ namespace TordaTor
             return path;
         }
 
-        private void AddFileList(CMySqlDataBase ObjSqlDataBase, string rootFolderPath, int nDepth)
+        private void AddFileList(CSqlDataBase ObjSqlDataBase, string rootFolderPath, int nDepth)
         {
             try
             {
@@ -788,7 +788,7 @@ namespace TordaTor
             }
         }
 
-        internal int GetOwnerId(CMySqlDataBase objMySqlDatabase, string strOwner)
+        internal int GetOwnerId(CSqlDataBase objSqlDataBase, string strOwner)
         {
             int nOwnerID = -1;
             try
@@ -799,7 +799,7 @@ namespace TordaTor
                 }
                 else
                 {
-                    nOwnerID = objMySqlDatabase.GetOwnerId(m_nScanId, strOwner);
+                    nOwnerID = objSqlDataBase.GetOwnerId(m_nScanId, strOwner);
                     if(nOwnerID!=-1)
                     {
                         if (m_objOwnerIdDict.Count >= 500)
@@ -818,7 +818,7 @@ namespace TordaTor
         }
 
 
-        private int GetUpdatedNtfsSecurityId(CMySqlDataBase ObjSqlDataBase, string strSecurityDescriptor)
+        private int GetUpdatedNtfsSecurityId(CSqlDataBase ObjSqlDataBase, string strSecurityDescriptor)
         {
             int iNtfsId = -1;
             try
@@ -888,7 +888,7 @@ namespace TordaTor
             return str;
         }
 
-        private void GetCurrentPermission(CMySqlDataBase ObjSqlDataBase, string str_FilePath, bool bIsFolder, int nDepth, int iCurrentId)
+        private void GetCurrentPermission(CSqlDataBase ObjSqlDataBase, string str_FilePath, bool bIsFolder, int nDepth, int iCurrentId)
         {
             string strCol = str_FilePath;
             try

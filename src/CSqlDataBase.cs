@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 namespace TordaTor
 {
     // wrapper class for SQL DB communication
-    class CMySqlDataBase
+    class CSqlDataBase
     {
 
         #region Private Variables
@@ -34,7 +34,7 @@ namespace TordaTor
         #region Constructors
 
         // Use this constructor for connecting to an existing database
-		public CMySqlDataBase(String strDatabaseName, String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
+		public CSqlDataBase(String strDatabaseName, String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
 		{
 			m_strDatabaseName = strDatabaseName;
 			m_strDataBaseServerIP = strDataBaseServerIP;
@@ -48,7 +48,7 @@ namespace TordaTor
 		}
 
         // Use this constructor for creating connection without database name 
-        public CMySqlDataBase(String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
+        public CSqlDataBase(String strDataBaseServerIP, String strUserName, String strPassword, bool bIntegratedSecurity)
         {
             m_strDataBaseServerIP = strDataBaseServerIP;
             m_strUserName = strUserName;
