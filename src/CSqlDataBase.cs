@@ -86,17 +86,17 @@ namespace TordaTor
                     cs.Password = m_strPassword;
                 }
 
-                string connectionSting = cs.ConnectionString;
+                string connectionString = cs.ConnectionString;
 
                 if (cs.IntegratedSecurity)
                 {
                     // SqlConnectionStringBuilder writes the flag as "Integrated Security=True",
                     // and this rewrites it to the SSPI form. The Replace matches that exact text,
                     // so it only has an effect if the builder's output keeps that spelling.
-                    connectionSting = connectionSting.Replace("Integrated Security=True","Integrated Security=SSPI");
+                    connectionString = connectionString.Replace("Integrated Security=True","Integrated Security=SSPI");
                 }
 
-                m_SecuritySqlConnection = new SqlConnection(connectionSting);
+                m_SecuritySqlConnection = new SqlConnection(connectionString);
                 m_SecuritySqlConnection.Open();
 
             }
@@ -126,14 +126,14 @@ namespace TordaTor
                     cs.Password = m_strPassword;
                 }
 
-                string connectionSting = cs.ConnectionString;
+                string connectionString = cs.ConnectionString;
 
                 if (cs.IntegratedSecurity)
                 {
-                    connectionSting = connectionSting.Replace("Integrated Security=True", "Integrated Security=SSPI");
+                    connectionString = connectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
                 }
 
-                m_SecuritySqlConnection = new SqlConnection(connectionSting);
+                m_SecuritySqlConnection = new SqlConnection(connectionString);
                 m_SecuritySqlConnection.Open();
 
             }

@@ -111,9 +111,9 @@ namespace TordaTor
                 bRet = ExecuteQuery(Share_Perm_Query);
 
                 // Create index
-                string indexCreat_Share = "CREATE INDEX share_index ON PER_SEC_SHARE_PER_VER2017 (ShareName)";
+                string indexCreate_Share = "CREATE INDEX share_index ON PER_SEC_SHARE_PER_VER2017 (ShareName)";
 
-                bRet = ExecuteQuery(indexCreat_Share);
+                bRet = ExecuteQuery(indexCreate_Share);
 
                 /////////////////////////////////////////////////////////////////////////////////////////////
                 // Create one more table to keep populated ntfs files info. it is put in one table and not out 

@@ -55,7 +55,7 @@ namespace TordaTor
         private string m_strSqlitePath = "";
 
         private int m_nScanId = -1;
-        private int m_nFIleServerId = -1;
+        private int m_nFileServerId = -1;
         private Dictionary<string, int> m_objOwnerIdDict = new Dictionary<string, int>();
         private Dictionary<string, int> m_objSecurityDescDict = new Dictionary<string, int>();
         private int m_iNtfsId = -1;
@@ -517,7 +517,7 @@ namespace TordaTor
                 },
                 (directory) =>
                 {
-                    ProcesDirectory(ObjSqlDataBase, directory);
+                    ProcessDirectory(ObjSqlDataBase, directory);
                 });
             }
             catch (Exception ex)
@@ -534,7 +534,7 @@ namespace TordaTor
             WriteDeepErrorLog("Exit ProcessDirectoryCollection.");
         }
 
-        private void ProcesDirectory(CSqlDataBase ObjSqlDataBase, string strFolderPath)
+        private void ProcessDirectory(CSqlDataBase ObjSqlDataBase, string strFolderPath)
         {            
             string tmpPath = "";
             try
@@ -697,12 +697,12 @@ namespace TordaTor
         {
             try
             {                
-                m_nFIleServerId = ObjSqlDataBase.GetFileServerId(m_nScanId, m_strFileServers);
+                m_nFileServerId = ObjSqlDataBase.GetFileServerId(m_nScanId, m_strFileServers);
                 string strScanPath = m_strScanPath;
                 strScanPath = strScanPath.TrimStart('\\');
                 string[] arrString = strScanPath.Split('\\');                
                 string strShare = @"\\" + arrString[0] + "\\" + arrString[1];
-                ObjSqlDataBase.UpdateShareMainTable(m_nScanId, m_strDateTimePermission, strShare, m_nFIleServerId.ToString(), m_strNTSecurityDescriptor, "");
+                ObjSqlDataBase.UpdateShareMainTable(m_nScanId, m_strDateTimePermission, strShare, m_nFileServerId.ToString(), m_strNTSecurityDescriptor, "");
             }
             catch (Exception ex)
             {
@@ -1087,7 +1087,7 @@ namespace TordaTor
                             string strFilename = str_FilePath.Substring(str_FilePath.LastIndexOf('\\') + 1);
                             int nOwnerId = -1;
                             nOwnerId = GetOwnerId(ObjSqlDataBase, strOwner);
-                            object[] itemArray = new object[] {0, nParentID, m_currDateTime, m_nFIleServerId, nFileType, strFilename, m_nScanId, dtAccessTime,
+                            object[] itemArray = new object[] {0, nParentID, m_currDateTime, m_nFileServerId, nFileType, strFilename, m_nScanId, dtAccessTime,
                                                             nEveryone, nPropagatingAces, nOwnerId, nNTFSID, m_nMyLevel, fileSizeInBytes, m_nParentLevel, strUUID, strUUID, strUUID,
                                                             strSensitiveFileType, strSensitiveInfoType, nScanPolicy, iCurrentId };
                             if (bIsFolder)
