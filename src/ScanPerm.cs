@@ -327,12 +327,12 @@ namespace TordaTor
             }
         }
 
-        public void WriteOutputToFile(string m_strTotalError)
+        public void WriteOutputToFile(string strTotalError)
         {
             try
             {
-                m_strTotalError = m_strTotalError.Replace("An unexpected network error occurred", "Failed to Enumerate Sub-folders\\Files");
-                m_strTotalError = m_strTotalError.Replace("Object reference not set to an instance of an object.", "");
+                strTotalError = strTotalError.Replace("An unexpected network error occurred", "Failed to Enumerate Sub-folders\\Files");
+                strTotalError = strTotalError.Replace("Object reference not set to an instance of an object.", "");
                 string strFileName = m_strSqlitePath.Substring(0, m_strSqlitePath.Length - 3) + ".Log";
                 if (File.Exists(strFileName))
                 {
@@ -343,7 +343,7 @@ namespace TordaTor
                     File.Create(strFileName).Dispose();
                 }
                 TextWriter tw = new StreamWriter(strFileName, true);
-                tw.WriteLine(m_strTotalError);
+                tw.WriteLine(strTotalError);
                 tw.Close();
             }
             catch (Exception ex)
@@ -903,8 +903,8 @@ namespace TordaTor
                 string strSensitiveInfoType = "";
                 int nMonVal = 0 ;
                 int nLevelNo = 0;
-                int m_nMyLevel = -1;
-                int m_nParentLevel = -1;
+                int nMyLevel = -1;
+                int nParentLevel = -1;
                 
                 
                 try
@@ -1088,7 +1088,7 @@ namespace TordaTor
                             int nOwnerId = -1;
                             nOwnerId = GetOwnerId(ObjSqlDataBase, strOwner);
                             object[] itemArray = new object[] {0, nParentID, m_currDateTime, m_nFileServerId, nFileType, strFilename, m_nScanId, dtAccessTime,
-                                                            nEveryone, nPropagatingAces, nOwnerId, nNTFSID, m_nMyLevel, fileSizeInBytes, m_nParentLevel, strUUID, strUUID, strUUID,
+                                                            nEveryone, nPropagatingAces, nOwnerId, nNTFSID, nMyLevel, fileSizeInBytes, nParentLevel, strUUID, strUUID, strUUID,
                                                             strSensitiveFileType, strSensitiveInfoType, nScanPolicy, iCurrentId };
                             if (bIsFolder)
                             {
