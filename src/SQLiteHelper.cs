@@ -250,8 +250,8 @@ namespace TordaTor
 
         }
 
-        // Add one more legacy useful function that insert ntfs informations
-        internal void GetNtfsId(int nId, uint iNTFSCheckSum, int iNTFSLength, string strSecurityDescriptor)
+        // insert a descriptor, with its id, checksum and length, into tblOBJECTNTFS
+        internal void InsertNtfsDescriptor(int nId, uint iNTFSCheckSum, int iNTFSLength, string strSecurityDescriptor)
         {
 
             string TableName = "tblOBJECTNTFS";

@@ -836,7 +836,7 @@ namespace TordaTor
                         m_iNtfsId = m_objSecurityDescDict.Count + 1;
                         // lockParallel guards the helper, which the row inserts use too
                         lock (lockParallel)
-                            m_objSQLiteHelper.GetNtfsId(m_iNtfsId, iCheckSum, nLength, strSecurityDescriptor);
+                            m_objSQLiteHelper.InsertNtfsDescriptor(m_iNtfsId, iCheckSum, nLength, strSecurityDescriptor);
                     }
                     else
                     {
