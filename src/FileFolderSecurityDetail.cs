@@ -40,7 +40,7 @@ namespace TordaTor
 
             IntPtr pStringSD;
             int nStringSDLen;
-            if (ShareSecurityDescriptor.ConvertSecurityDescriptorToStringSecurityDescriptor(pSecurityDescriptor, 1,
+            if (ShareSecurityDescriptor.ConvertSecurityDescriptorToStringSecurityDescriptor(pSecurityDescriptor, ShareSecurityDescriptor.SDDL_REVISION_1,
                 ShareSecurityDescriptor.SECURITY_INFORMATION.OWNER_SECURITY_INFORMATION | ShareSecurityDescriptor.SECURITY_INFORMATION.GROUP_SECURITY_INFORMATION | ShareSecurityDescriptor.SECURITY_INFORMATION.DACL_SECURITY_INFORMATION,
                 out pStringSD, out nStringSDLen))
             {

@@ -26,7 +26,7 @@ namespace TordaTor
         /// <summary>
         /// SDDL revision passed to the converter; the API accepts only revision 1.
         /// </summary>
-        const UInt32 SDDL_REVISION_1 = 1;
+        internal const UInt32 SDDL_REVISION_1 = 1;
 
 
         /// <summary>
