@@ -102,10 +102,6 @@ namespace TordaTor
             IntPtr bufPtr = IntPtr.Zero;
             try
             {
-                
-                // Buffer to hold our NT Security Descriptor
-                IntPtr bSecurityDescriptor = IntPtr.Zero;
-               
                 // trim leading '\'
                 rootFolderPath = rootFolderPath.TrimStart('\\');
 
@@ -116,16 +112,16 @@ namespace TordaTor
                 string servName = serverShareName[0];
                 string shareName = serverShareName[1];
 
-                // Call the API, the level parameter denotes the heirarchy of the structure (502)
-                uint nError = (uint)NetShareGetInfo(servName, shareName, 502, out bufPtr);
+                // Call the API, the level parameter denotes the hierarchy of the structure (502)
+                int nError = NetShareGetInfo(servName, shareName, 502, out bufPtr);
 
                 // A failed lookup throws its own error, which the catch below reports.
                 if (nError != 0)
-                    throw new Win32Exception((int)nError);
+                    throw new Win32Exception(nError);
                 SHARE_INFO_502 shareInfo = (SHARE_INFO_502)Marshal.PtrToStructure(bufPtr, typeof(SHARE_INFO_502));
                 SECURITY_DESCRIPTOR sdSecDesc = (SECURITY_DESCRIPTOR)Marshal.PtrToStructure(shareInfo.shi502_security_descriptor, typeof(SECURITY_DESCRIPTOR));
 
-                IntPtr pStringSid = IntPtr.Zero;
+                IntPtr pStringSD = IntPtr.Zero;
                 Int32 dwStringSecurityDescriptorLen = 0;
 
                 // Requests owner, group, DACL, SACL and label, so the SDDL text covers every part
@@ -134,14 +130,14 @@ namespace TordaTor
 
                     SDDL_REVISION_1,
                     SECURITY_INFORMATION.OWNER_SECURITY_INFORMATION | SECURITY_INFORMATION.GROUP_SECURITY_INFORMATION | SECURITY_INFORMATION.DACL_SECURITY_INFORMATION | SECURITY_INFORMATION.SACL_SECURITY_INFORMATION | SECURITY_INFORMATION.LABEL_SECURITY_INFORMATION,
-                    out pStringSid,
+                    out pStringSD,
                     out dwStringSecurityDescriptorLen
                 ))
                 {
                     // The converter allocates this string; it is read here as ANSI text and then
                     // released.
-                    str = Marshal.PtrToStringAnsi(pStringSid);
-                    Marshal.FreeHGlobal(pStringSid);
+                    str = Marshal.PtrToStringAnsi(pStringSD);
+                    Marshal.FreeHGlobal(pStringSD);
                 }
             }
             catch (Exception ex)
