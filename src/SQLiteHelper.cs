@@ -6,7 +6,7 @@ namespace TordaTor
 {
     /////////////////////////////////////////////////////////////////////////////////////////////////////////////////
     // CLASS : SQLiteHelper
-    // PURPOSE : Encapsulates the SQlite calls we low level SQlite calls 
+    // PURPOSE : Encapsulates the low level SQLite calls
     //////////////////////////////////////////////////////////////////////////////////////////////////////////////////
     class SQLiteHelper : IDisposable
     {
@@ -45,7 +45,6 @@ namespace TordaTor
         {
             try
             {
-                string pth = Path.GetFullPath(@".\");
                 // The delete runs only when the file is missing, so an existing file is kept and
                 // CreateFile below replaces it with an empty database.
                 if (!File.Exists(dbName))
@@ -99,28 +98,28 @@ namespace TordaTor
                 // Create dos table
                 string CreateQueryMAIN = "CREATE TABLE PER_SEC_MAIN_FSA_VER2017 ( \r\n\t\t\t\tObjectPath TEXT,\r\n\t\t\t\tObjectClass INT,\r\n\t\t\t\tScanTime TEXT,\r\n\t\t\t\tLastAccess TEXT,\r\n\t\t\t\tbEveryone TEXT,\r\n\t\t\t\tInheritenceBroken TEXT,\r\n\t\t\t\tServerName TEXT,\r\n\t\t\t\tOwner TEXT,\r\n\t\t\t\tNTSecurity TEXT,\r\n\t\t\t\tInheritedFrom TEXT,\r\n\t\t\t\tScanName TEXT,\r\n\t\t\t\tObjectSize BIGINT,\r\n\t\t\t\tReserve1 TEXT,\r\n\t\t\t\tReserve2 TEXT,\r\n\t\t\t\tReserve3 TEXT,\r\n\t\t\t\tReserveMax1 TEXT,\r\n\t\t\t\tReserveMax2 TEXT,\r\n\t\t\t\tReserveInt1 INT,\r\n\t\t\t\tReserveInt2 INT)";
 
-                Boolean bRet = ExecuteQuery(CreateQueryMAIN);
+                ExecuteQuery(CreateQueryMAIN);
 
                 // Create index
                 string indexCreate = "CREATE INDEX path_index ON PER_SEC_MAIN_FSA_VER2017 (ObjectPath)";
 
-                bRet = ExecuteQuery(indexCreate);
+                ExecuteQuery(indexCreate);
 
                 var Share_Perm_Query = "CREATE TABLE PER_SEC_SHARE_PER_VER2017 ( \r\n\t\t\t\t\t    ShareName TEXT,\r\n\t\t\t\t\t    ScanTime TEXT,\r\n\t\t\t\t\t    ServerName TEXT,\r\n\t\t\t\t\t    ShareSecurity TEXT,\r\n\t\t\t\t\t    ScanName TEXT,\r\n\t\t\t\t\t    LogicalPath TEXT,\r\n\t\t\t\t\t    Reserve1 TEXT,\r\n\t\t\t\t\t    Reserve2 TEXT,\r\n\t\t\t\t\t    Reserve3 TEXT,\r\n\t\t\t\t\t    ReserveMax1 TEXT,\r\n\t\t\t\t\t    ReserveMax2 TEXT,\r\n\t\t\t\t\t    ReserveInt1 INT,\r\n\t\t\t\t\t    ReserveInt2 INT)";
 
-                bRet = ExecuteQuery(Share_Perm_Query);
+                ExecuteQuery(Share_Perm_Query);
 
                 // Create index
                 string indexCreate_Share = "CREATE INDEX share_index ON PER_SEC_SHARE_PER_VER2017 (ShareName)";
 
-                bRet = ExecuteQuery(indexCreate_Share);
+                ExecuteQuery(indexCreate_Share);
 
                 /////////////////////////////////////////////////////////////////////////////////////////////
                 // Create one more table to keep populated ntfs files info. it is put in one table and not out 
                 // in the schema, mainly because their count is very small
                 //////////////////////////////////////////////////////////////////////////////////////////////
                 string CreateQueryNtfs = "CREATE TABLE tblOBJECTNTFS (\r\n\t\t\t\t\t    ID INT, \r\n\t\t\t\t\t    CheckSum INT, \r\n\t\t\t\t\t    Length INT, \r\n\t\t\t\t\t    Descriptor TEXT)";
-                bRet = ExecuteQuery(CreateQueryNtfs);
+                ExecuteQuery(CreateQueryNtfs);
             }
             catch (Exception e)
             {
