@@ -413,9 +413,9 @@ namespace TordaTor
 
                         while (m_ListFolderNameCol.Count > 0)
                         {
-                            CreateFolderList(rootFolderPath, m_ListFolderNameCol.ToArray()[0]);
+                            CreateFolderList(rootFolderPath, m_ListFolderNameCol[0]);
                             
-                            ProcessDirectoryCollection(null, m_ListFolderNameCol.ToArray()[0]);
+                            ProcessDirectoryCollection(null, m_ListFolderNameCol[0]);
                             m_ListFolderNameCol.RemoveAt(0);
                         }
                         #endregion
