@@ -174,7 +174,6 @@ namespace TordaTor
                         Stopwatch sw = new Stopwatch();
                         sw.Start();
 
-                        DataTable fileCol = new DataTable();
                         if (bLocalInsertion==true)
                         {
                             if (m_objSQLiteHelper.CreateDataBase(m_strSqlitePath))
@@ -357,7 +356,6 @@ namespace TordaTor
             WriteDeepErrorLog("Enter GetFileList.");
             try
             {
-                List<string> files = new List<string>();
                 _fileSearchPattern = fileSearchPattern;
                 ShareSecurityDescriptor objSS = new ShareSecurityDescriptor();
                 m_strNTSecurityDescriptor = objSS.GetSecurityDescriptor(rootFolderPath);
@@ -607,11 +605,11 @@ namespace TordaTor
                         if (directory.LastIndexOf('\\') != directory.Length - 1)
                             directory += '\\';
 
-                        IEnumerable<string> directoryCol1 = Directory.EnumerateDirectories(directory);
+                        IEnumerable<string> directoryCol = Directory.EnumerateDirectories(directory);
 
                         lock (lockParallel)
                         {
-                            objFolderListColChild.m_ListFolderName.AddRange(directoryCol1);
+                            objFolderListColChild.m_ListFolderName.AddRange(directoryCol);
                             if (objFolderListColChild.m_ListFolderName.Count > 200)
                             {
                                 m_ListFolderNameCol.Add(objFolderListColChild);
