@@ -1128,8 +1128,7 @@ namespace TordaTor
         /// </summary>
         public SqlBulkCopy GetBulkCopyObject()
         {
-            SqlBulkCopy bulkTemp = new SqlBulkCopy(m_SecuritySqlConnection);
-            return bulkTemp;
+            return new SqlBulkCopy(m_SecuritySqlConnection);
         }
     }
 }
